@@ -272,7 +272,7 @@ namespace BrazilPhoenixValidation
                 string fname = ConfigurationManager.AppSettings["GraphLoc"];
                 // The Group folder must already exist; the save does not create it, and a missing
                 // folder throws an exception that the SqlException handler does not catch.
-                fname = fname + "Group" + clusterid.ToString() + "\\";
+                fname = fname + "Group" + clusterid.ToString() + "/";
                 // The file name is the period start date, so images sort by date within the group
                 // folder, and a rerun overwrites earlier images.
                 string tstr = String.Format("{0:yyyy-MM-dd}",dt1); 
@@ -330,9 +330,9 @@ namespace BrazilPhoenixValidation
             foreach (DirectoryInfo d in dirs)
             {
                  // graphLoc is also joined without a separator elsewhere, so it must end with a
-                 // path separator. The extra backslash here gives a doubled separator, which
-                 // Windows accepts.
-                 string dirname = graphLoc +@"\"+ d.Name + @"\";
+                 // path separator. The extra slash here gives a doubled separator, which
+                 // Windows and Linux accept.
+                 string dirname = graphLoc +@"/"+ d.Name + @"/";
                 // GetFiles returns full paths, but only the file name goes into the page, so
                 // images load relative to Default.Html.
                 string[] imgs = Directory.GetFiles(dirname);
