@@ -5,6 +5,7 @@ using ZedGraph;
 using System.Drawing;
 using System.IO;
 using System.Configuration;
+using System.Globalization;
 
 namespace BrazilPhoenixValidation
 {
@@ -105,11 +106,11 @@ namespace BrazilPhoenixValidation
                 conn.Open();
                 string command = ConfigurationManager.AppSettings["GetBoxData"];
                 // Values are spliced into the configured SQL as text, so the query's placeholders
-                // must be written so that a bare number and a short date string form valid SQL.
-                // The dates use the current culture's short date format.
+                // must be written so that a bare number and a date string form valid SQL.
+                // The dates are written as yyyyMMdd, which SQL Server reads alike in every language.
                 command = command.Replace("@boxid", boxid.ToString());
-                command = command.Replace("@dt1", dt1.ToShortDateString());
-                command = command.Replace("@dt2", dt2.ToShortDateString());
+                command = command.Replace("@dt1", dt1.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
+                command = command.Replace("@dt2", dt2.ToString("yyyyMMdd", CultureInfo.InvariantCulture));
                 SqlCommand cmd = new SqlCommand(command, conn);
                 SqlDataReader rdr = cmd.ExecuteReader();
                 // Boxes with no rows in the period add no curve and no legend entry.
@@ -270,9 +271,9 @@ namespace BrazilPhoenixValidation
                 }
                 conn.Close();
                 string fname = ConfigurationManager.AppSettings["GraphLoc"];
-                // The Group folder must already exist; the save does not create it, and a missing
-                // folder throws an exception that the SqlException handler does not catch.
+                // The Group folder is made if it is missing, as the save does not create it.
                 fname = fname + "Group" + clusterid.ToString() + "/";
+                Directory.CreateDirectory(fname);
                 // The file name is the period start date, so images sort by date within the group
                 // folder, and a rerun overwrites earlier images.
                 string tstr = String.Format("{0:yyyy-MM-dd}",dt1); 

@@ -11,9 +11,10 @@ trap 'rm -rf "$work"' EXIT
 passed=0 failed=0
 check() { if eval "$2"; then echo "ok - $1"; passed=$((passed+1)); else echo "FAIL - $1"; failed=$((failed+1)); fi; }
 
-mkdir -p "$work/run/out/Group1" "$work/run/out/Group2" "$work/run/out/Extra"
+# Group2 is left for the program to make; the program runs under a day-first culture.
+mkdir -p "$work/run/out/Group1" "$work/run/out/Extra"
 echo notes >"$work/run/out/Group1/notes.txt"
-(cd "$work/run" && "$root/stubs/start.sh" "$root/db/sample.sql" mono "$exe") >"$work/run.log" 2>&1
+(cd "$work/run" && "$root/stubs/start.sh" "$root/db/sample.sql" env LC_ALL=en_GB.UTF-8 mono "$exe") >"$work/run.log" 2>&1
 out=$work/run/out
 
 # Sample settings: periods start 2024-01-01 and 2024-01-08; the second runs past EndTime 2024-01-10.
@@ -25,7 +26,8 @@ charts() {
         for f in "$out/$g"/*.png; do png_ok "$f" || return 1; done
     done
 }
-check "charts: one PNG of Width x Height per cluster and period" charts
+check "charts: one PNG of Width x Height per cluster and period, Group folders made as needed" charts
+check "charts: under a day-first culture every box's readings are queried without a SqlException" '! grep -q SqlException "$work/run.log"'
 
 pages() {
     [ "$(grep -o 'href="Group[0-9]*/Default.Html"' "$out/Link.Html" | tr '\n' ' ')" = 'href="Group1/Default.Html" href="Group2/Default.Html" ' ] &&
