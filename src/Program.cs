@@ -100,9 +100,9 @@ namespace BrazilPhoenixValidation
         }
         public void AddToPlot(short boxid, string connstr)
         {
+            SqlConnection conn = new SqlConnection(connstr);
             try
             {
-                SqlConnection conn = new SqlConnection(connstr);
                 conn.Open();
                 string command = ConfigurationManager.AppSettings["GetBoxData"];
                 // Values are spliced into the configured SQL as text, so the query's placeholders
@@ -115,11 +115,14 @@ namespace BrazilPhoenixValidation
                 SqlDataReader rdr = cmd.ExecuteReader();
                 // Boxes with no rows in the period add no curve and no legend entry.
                 if (rdr.HasRows) AddCurve(boxid, rdr);
-                conn.Close();
             }
             catch (SqlException e)
             {
                 Console.Out.WriteLine(e.ToString());
+            }
+            finally
+            {
+                conn.Close();
             }
         }
         public void AddCurve(short boxid, SqlDataReader rdr)
@@ -253,9 +256,9 @@ namespace BrazilPhoenixValidation
 
             DateTime dt2 = dt1.AddDays(dayStep);
             ClusterValidationPlot plot = new ClusterValidationPlot(clusterid, dt1, dt2);
+            SqlConnection conn = new SqlConnection(connString);
             try
             {
-                SqlConnection conn = new SqlConnection(connString);
                 conn.Open();
                 string command = ConfigurationManager.AppSettings["GetBoxWithinCluster"];
                 command = command.Replace("@clusterid", clusterid.ToString());
@@ -269,7 +272,6 @@ namespace BrazilPhoenixValidation
                     plot.AddToPlot(boxid, connString);
 
                 }
-                conn.Close();
                 string fname = ConfigurationManager.AppSettings["GraphLoc"];
                 // The Group folder is made if it is missing, as the save does not create it.
                 fname = fname + "Group" + clusterid.ToString() + "/";
@@ -283,6 +285,10 @@ namespace BrazilPhoenixValidation
             catch (SqlException e)
             {
                 Console.Out.WriteLine(e.ToString());
+            }
+            finally
+            {
+                conn.Close();
             }
         }
         public void GenerateHTML()
