@@ -135,9 +135,9 @@ namespace BrazilPhoenixValidation
                     DateTime dt = rdr.GetDateTime(0);
                     // Column 1 must be a SQL float. Other numeric types make GetDouble throw, and
                     // that is caught in AddCurve.
-                    double val = (double)(rdr.GetDouble(1));
+                    double val = rdr.GetDouble(1);
                     
-                    list.Add(new XDate(dt), (double)val);
+                    list.Add(new XDate(dt), val);
                     
                     if (val < ymin) ymin = val;
                     if (val > ymax) ymax = val;
@@ -239,7 +239,7 @@ namespace BrazilPhoenixValidation
         {
             DateTime dt1 = DateTime.Parse(ConfigurationManager.AppSettings["StartTime"]);
             DateTime dt2 = DateTime.Parse(ConfigurationManager.AppSettings["EndTime"]);
-            DateTime dt=new DateTime(dt1.Ticks);
+            DateTime dt=dt1;
             // The last period starts before EndTime but still runs a full DayStep, so it can
             // extend past EndTime. For example, with start 1 Jan, end 10 Jan and a step of 7, the
             // periods are 1–8 Jan and 8–15 Jan.
@@ -278,8 +278,7 @@ namespace BrazilPhoenixValidation
                 Directory.CreateDirectory(fname);
                 // The file name is the period start date, so images sort by date within the group
                 // folder, and a rerun overwrites earlier images.
-                string tstr = String.Format("{0:yyyy-MM-dd}",dt1); 
-                fname=fname + tstr + ".png";
+                fname=fname + String.Format("{0:yyyy-MM-dd}",dt1) + ".png";
                 plot.SaveImage(fname);
             }
             catch (SqlException e)
