@@ -47,7 +47,7 @@ namespace BrazilPhoenixValidation
             }
             return Color.Blue;
         }
-        public static SymbolType GetPlotter(int index)
+        public static SymbolType GetSymbolType(int index)
         {
             switch (index % 10)
             {
@@ -148,8 +148,8 @@ namespace BrazilPhoenixValidation
                 // the pairing repeats only after 40 ids. For example, box 13 gets Orange and
                 // Circle.
                 Color color = CurveProperties.GetChartColor(boxid);
-                SymbolType p = CurveProperties.GetPlotter(boxid);
-                LineItem myCurve = myPane.AddCurve(boxid.ToString(), list, color, p);
+                SymbolType symbol = CurveProperties.GetSymbolType(boxid);
+                LineItem myCurve = myPane.AddCurve(boxid.ToString(), list, color, symbol);
                 myPane.XAxis.Type = AxisType.Date;
                 myPane.AxisChange();
                 myCurve.Symbol.Fill = new Fill(Color.FromArgb(185, 205, 209));
